@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using Microsoft.Deployment.WindowsInstaller;
 
+[assembly: Microsoft.Tools.WindowsInstallerXml.AssemblyDefaultWixExtension(typeof(ZWixHelper.ZWixHelper))]
+
 namespace ZWixHelper
 {
     public class ZWixHelper : Microsoft.Tools.WindowsInstallerXml.WixExtension
@@ -9,8 +11,8 @@ namespace ZWixHelper
 
         /// <summary>
         /// Splits at the closing quote when the line starts with a quote, else at the first space.
-        /// With no split point, or nothing after it, both outputs stay unchanged, so a bare program
-        /// name with no arguments leaves fileName empty. Example: "\"C:\a b\x.exe\" /q" gives
+        /// A line that is only a program name, quoted or not, gives that name and empty arguments;
+        /// where no name is found, as in an empty line, both outputs stay unchanged. Example: "\"C:\a b\x.exe\" /q" gives
         /// fileName C:\a b\x.exe and arguments /q.
         /// </summary>
         private static void ParseExecLine(string cmd, ref string fileName, ref string arguments)
@@ -18,7 +20,7 @@ namespace ZWixHelper
             if (cmd.StartsWith("\""))
             {
                 int firstDQ = cmd.IndexOf("\"", 1);
-                if (firstDQ > 0 && cmd.Length > firstDQ + 1)
+                if (firstDQ > 0)
                 {
                     arguments = cmd.Substring(firstDQ + 1).Trim();
                     fileName = cmd.Substring(0, firstDQ + 1).Trim().Trim(new char[] { '"' });
@@ -27,10 +29,14 @@ namespace ZWixHelper
             else
             {
                 int firsSP = cmd.IndexOf(" ");
-                if (firsSP > 0 && cmd.Length > firsSP + 1)
+                if (firsSP > 0)
                 {
                     arguments = cmd.Substring(firsSP + 1).Trim();
                     fileName = cmd.Substring(0, firsSP + 1).Trim();
+                }
+                else if (firsSP < 0)
+                {
+                    fileName = cmd;
                 }
             }
         }
