@@ -12,8 +12,8 @@ namespace ZWixHelper
         /// <summary>
         /// Splits at the closing quote when the line starts with a quote, else at the first space.
         /// A line that is only a program name, quoted or not, gives that name and empty arguments;
-        /// where no name is found, as in an empty line, both outputs stay unchanged. Example: "\"C:\a b\x.exe\" /q" gives
-        /// fileName C:\a b\x.exe and arguments /q.
+        /// where no name is found, as in an empty line, both outputs stay unchanged.
+        /// Example: "\"C:\a b\x.exe\" /q" gives fileName C:\a b\x.exe and arguments /q.
         /// </summary>
         private static void ParseExecLine(string cmd, ref string fileName, ref string arguments)
         {
