@@ -28,13 +28,13 @@ namespace ZWixHelper
             }
             else
             {
-                int firsSP = cmd.IndexOf(" ");
-                if (firsSP > 0)
+                int firstSpace = cmd.IndexOf(" ");
+                if (firstSpace > 0)
                 {
-                    arguments = cmd.Substring(firsSP + 1).Trim();
-                    fileName = cmd.Substring(0, firsSP + 1).Trim();
+                    arguments = cmd.Substring(firstSpace + 1).Trim();
+                    fileName = cmd.Substring(0, firstSpace + 1).Trim();
                 }
-                else if (firsSP < 0)
+                else if (firstSpace < 0)
                 {
                     fileName = cmd;
                 }
