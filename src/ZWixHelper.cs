@@ -63,7 +63,7 @@ namespace ZWixHelper
                 return ActionResult.Failure;
             }
 
-            // quit run
+            // quiet run
             string sout = string.Empty;
             string serr = string.Empty;
             using (Process p = new Process())
